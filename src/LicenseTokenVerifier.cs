@@ -3,6 +3,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 
 namespace EvbeFen.BilingualManager;
 
@@ -44,13 +48,7 @@ internal sealed class LicenseTokenVerifier
             }
 
             byte[] signature = Base64UrlDecode(parts[1]);
-            using ECDsa key = ECDsa.Create();
-            key.ImportFromPem(_publicKeyPem);
-            if (signature.Length != 64 || !key.VerifyData(
-                Encoding.ASCII.GetBytes(SignatureDomain + parts[0]),
-                signature,
-                HashAlgorithmName.SHA256,
-                DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+            if (signature.Length != 64 || !VerifySignature(_publicKeyPem, SignatureDomain + parts[0], signature))
             {
                 return Invalid("许可证签名无效。");
             }
@@ -91,6 +89,24 @@ internal sealed class LicenseTokenVerifier
         return current <= payload.LeaseUntil + _offlineGrace
             ? new LicenseValidationResult(LicenseState.RequiresOnlineCheck, "租约已到期，请在离线宽限期内联网续租。", payload)
             : new LicenseValidationResult(LicenseState.Expired, "租约与离线宽限期均已过期，请联网续租。", payload);
+    }
+
+    /// <summary>
+    /// Checks an ECDSA/SHA-256 signature in IEEE P1363 form over the ASCII of the signed text. It uses
+    /// BouncyCastle because Wine's CNG has no ECDSA, so .NET's ECDsa cannot run there.
+    /// </summary>
+    internal static bool VerifySignature(string publicKeyPem, string signedText, byte[] signature)
+    {
+        if (new PemReader(new StringReader(publicKeyPem)).ReadObject() is not ECPublicKeyParameters key)
+        {
+            throw new CryptographicException("公钥不是有效的 ECDSA 公钥。");
+        }
+
+        ISigner signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+        signer.Init(false, key);
+        byte[] message = Encoding.ASCII.GetBytes(signedText);
+        signer.BlockUpdate(message, 0, message.Length);
+        return signer.VerifySignature(signature);
     }
 
     internal static string Base64UrlEncode(byte[] value) => Base64Url.EncodeToString(value);

@@ -17,7 +17,7 @@ internal sealed class MainForm : Form
     private UpdateManifest? _availableUpdate;
     private DesktopSettingsSnapshot? _settings;
 
-    private readonly TextBox _deviceCode = new() { ReadOnly = true, Width = 420 };
+    private readonly TextBox _deviceCode = new() { ReadOnly = true, Multiline = true, Width = 680, Height = 40 };
     private readonly Label _licenseStatus = CreateLabel();
     private readonly Label _licenseMessage = CreateLabel();
     private readonly TextBox _activationCode = new() { Width = 420, PlaceholderText = "NBY1-XXXX-XXXX-XXXX-XXXX-XXXX-XXXX-XXXX" };
@@ -42,7 +42,7 @@ internal sealed class MainForm : Form
     {
         _product = product;
         Text = $"{Title} {product.Version}";
-        ClientSize = new Size(760, 720);
+        ClientSize = new Size(760, 760);
         StartPosition = FormStartPosition.CenterScreen;
 
         try
@@ -86,7 +86,7 @@ internal sealed class MainForm : Form
             Section("授权", _licenseStatus, _licenseMessage, Row(_activationCode, _activate), Row(_startTrial, _removeLicense)),
             Section("更新", CreateLabel("当前版本：" + product.Version), _updateStatus, Row(_checkUpdates, _installUpdate), _progress),
             Section("桌面设置", _confirmOnClose, _showSystemMonitor, _showReleaseNotes, _engineLogFile, _appLogFile,
-                Row(CreateLabel("启动更新策略："), _updateBehavior), _settingsInfo, _saveSettings, _settingsMessage),
+                Row(CreateLabel("启动更新策略："), _updateBehavior), _settingsInfo, Row(_saveSettings, _settingsMessage)),
         ]);
         Controls.Add(root);
 
@@ -265,6 +265,7 @@ internal sealed class MainForm : Form
             Padding = new Padding(8, 2, 8, 2),
         };
         button.FlatAppearance.BorderColor = back;
+        button.EnabledChanged += (_, _) => button.BackColor = button.Enabled ? back : SystemColors.ControlLight;
         return button;
     }
 
@@ -274,7 +275,7 @@ internal sealed class MainForm : Form
 
     private static FlowLayoutPanel Row(params Control[] controls)
     {
-        FlowLayoutPanel row = new() { AutoSize = true, WrapContents = false };
+        FlowLayoutPanel row = new() { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
         row.Controls.AddRange(controls);
         return row;
     }
@@ -284,7 +285,7 @@ internal sealed class MainForm : Form
         FlowLayoutPanel content = Row(controls);
         content.FlowDirection = FlowDirection.TopDown;
         content.Location = new Point(8, 20);
-        GroupBox box = new() { Text = title, AutoSize = true, MinimumSize = new Size(700, 0), Padding = new Padding(8) };
+        GroupBox box = new() { Text = title, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, MinimumSize = new Size(700, 0), Padding = new Padding(8) };
         box.Controls.Add(content);
         return box;
     }

@@ -19,7 +19,8 @@ internal sealed class ProductConfiguration
 
     internal static ProductConfiguration Load(string? path = null)
     {
-        path ??= Path.Combine(AppContext.BaseDirectory, "product.json");
+        // Beside the executable itself: a self-extracting single file runs from a temporary folder.
+        path ??= Path.Combine(Path.GetDirectoryName(Environment.ProcessPath)!, "product.json");
         try
         {
             return JsonSerializer.Deserialize<ProductConfiguration>(File.ReadAllText(path))

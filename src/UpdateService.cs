@@ -270,13 +270,9 @@ internal sealed class UpdateService : IDisposable
         {
             throw new UpdateException("更新清单签名长度无效。");
         }
-        using var key = ECDsa.Create();
-        key.ImportFromPem(_product.Updates.PublicKeyPem);
         // The signature covers the domain prefix plus the payload exactly as its Base64URL text,
         // so it is checked before the payload is decoded or parsed.
-        var signedMessage = Encoding.ASCII.GetBytes(SignatureDomain + envelope.Payload);
-        if (!key.VerifyData(signedMessage, signature, HashAlgorithmName.SHA256,
-            DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+        if (!LicenseTokenVerifier.VerifySignature(_product.Updates.PublicKeyPem, SignatureDomain + envelope.Payload, signature))
         {
             throw new UpdateException("更新清单未通过 ECDSA 签名验证。");
         }

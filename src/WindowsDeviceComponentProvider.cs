@@ -1,37 +1,38 @@
-using System.Management;
+using System.Collections;
+using System.Reflection;
 
 namespace EvbeFen.BilingualManager;
 
 /// <summary>
-/// Reads the SMBIOS identifiers that DeviceIdentity approves through WMI; a query that fails adds
-/// nothing, so DeviceIdentity.Create reports the missing identifiers itself.
+/// Reads the SMBIOS identifiers that DeviceIdentity approves through WMI's scripting API, which
+/// Windows and Wine both provide (System.Management needs .NET Framework's native modules, which
+/// Wine lacks). A query that fails adds nothing, so DeviceIdentity.Create reports the missing
+/// identifiers itself.
 /// </summary>
 internal sealed class WindowsDeviceComponentProvider : IDeviceComponentProvider
 {
     public IReadOnlyDictionary<string, string> GetComponents()
     {
         Dictionary<string, string> components = new(StringComparer.Ordinal);
-        AddEach("SELECT UUID FROM Win32_ComputerSystemProduct", "UUID", _ => "smbios-system-uuid", components);
-        AddEach("SELECT SerialNumber FROM Win32_BaseBoard", "SerialNumber", _ => "smbios-baseboard-serial", components);
-        AddEach("SELECT ProcessorId FROM Win32_Processor", "ProcessorId", index => "smbios-processor-id-" + index, components);
+        AddEach("Win32_ComputerSystemProduct", "UUID", _ => "smbios-system-uuid", components);
+        AddEach("Win32_BaseBoard", "SerialNumber", _ => "smbios-baseboard-serial", components);
+        AddEach("Win32_Processor", "ProcessorId", index => "smbios-processor-id-" + index, components);
         return components;
     }
 
-    private static void AddEach(string query, string property, Func<int, string> keyFor, Dictionary<string, string> components)
+    private static void AddEach(string wmiClass, string property, Func<int, string> keyFor, Dictionary<string, string> components)
     {
         try
         {
-            using ManagementObjectSearcher searcher = new(query);
-            using ManagementObjectCollection results = searcher.Get();
+            object locator = Activator.CreateInstance(Type.GetTypeFromProgID("WbemScripting.SWbemLocator", throwOnError: true)!)!;
+            object services = Invoke(locator, "ConnectServer", ".", @"root\cimv2")!;
+            object results = Invoke(services, "ExecQuery", $"SELECT {property} FROM {wmiClass}")!;
             int index = 0;
-            foreach (ManagementBaseObject item in results)
+            foreach (object item in (IEnumerable)results)
             {
-                using (item)
+                if (Invoke(item, property)?.ToString() is { } value)
                 {
-                    if (item[property]?.ToString() is { } value)
-                    {
-                        components.TryAdd(keyFor(index++), value);
-                    }
+                    components.TryAdd(keyFor(index++), value);
                 }
             }
         }
@@ -40,4 +41,7 @@ internal sealed class WindowsDeviceComponentProvider : IDeviceComponentProvider
             // A failed query leaves its identifiers out.
         }
     }
+
+    private static object? Invoke(object target, string member, params object[] arguments) => target.GetType().InvokeMember(
+        member, BindingFlags.InvokeMethod | BindingFlags.GetProperty, null, target, arguments);
 }
