@@ -57,7 +57,7 @@ internal sealed class LicenseTokenVerifier
                 ?? throw new JsonException("License payload is empty.");
         }
         catch (Exception exception) when (
-            exception is FormatException or JsonException or CryptographicException or ArgumentException)
+            exception is FormatException or JsonException or CryptographicException)
         {
             return Invalid("许可证格式无效。");
         }
