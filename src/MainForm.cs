@@ -10,7 +10,6 @@ internal sealed class MainForm : Form
 {
     internal const string Title = "双语管理器";
 
-    private readonly ProductConfiguration _product;
     private readonly ActivationService? _activation;
     private readonly UpdateService? _updates;
     private readonly DesktopSettingsStore _settingsStore = new();
@@ -40,7 +39,6 @@ internal sealed class MainForm : Form
 
     internal MainForm(ProductConfiguration product)
     {
-        _product = product;
         Text = $"{Title} {product.Version}";
         ClientSize = new Size(760, 760);
         StartPosition = FormStartPosition.CenterScreen;
