@@ -458,10 +458,21 @@ internal sealed class SemanticVersion : IComparable<SemanticVersion>
         if (result == 0) result = Patch.CompareTo(other.Patch);
         if (result != 0) return result;
         // A release sorts after its own pre-release. For example, 1.2.0 > 1.2.0-beta. Two
-        // pre-releases are then compared by ordinal string order.
+        // pre-releases are then compared identifier by identifier: numbers by value and before
+        // words, words by ordinal string order, and a shorter list first when the rest are equal.
         if (_preRelease is null && other._preRelease is not null) return 1;
         if (_preRelease is not null && other._preRelease is null) return -1;
-        return string.CompareOrdinal(_preRelease, other._preRelease);
+        var mine = (_preRelease ?? "").Split('.');
+        var theirs = (other._preRelease ?? "").Split('.');
+        for (var i = 0; result == 0 && i < mine.Length && i < theirs.Length; i++)
+        {
+            var mineIsNumber = mine[i].Length > 0 && mine[i].All(char.IsAsciiDigit);
+            var theirsIsNumber = theirs[i].Length > 0 && theirs[i].All(char.IsAsciiDigit);
+            result = mineIsNumber != theirsIsNumber ? (mineIsNumber ? -1 : 1)
+                : mineIsNumber && mine[i].Length != theirs[i].Length ? mine[i].Length.CompareTo(theirs[i].Length)
+                : string.CompareOrdinal(mine[i], theirs[i]);
+        }
+        return result != 0 ? result : mine.Length.CompareTo(theirs.Length);
     }
 }
 
