@@ -193,12 +193,11 @@ internal sealed class UpdateService : IDisposable
                 {
                     throw new UpdateException("更新包下载不完整。");
                 }
-                var actualHex = Convert.ToHexString(hash.GetHashAndReset());
-                // Both sides decode to 32 bytes: the manifest hash matched 64 hex digits and the
+                // Both sides are 32 bytes: the manifest hash matched 64 hex digits and the
                 // computed hash is SHA-256. The comparison is byte-wise, so letter case does not
                 // matter.
                 if (!CryptographicOperations.FixedTimeEquals(
-                    Convert.FromHexString(actualHex), Convert.FromHexString(manifest.Sha256)))
+                    hash.GetHashAndReset(), Convert.FromHexString(manifest.Sha256)))
                 {
                     throw new UpdateException("更新包 SHA-256 校验失败，已拒绝安装。");
                 }
